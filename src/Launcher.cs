@@ -272,6 +272,8 @@ namespace ThinkGear.GUI {
       connector.HeadsetStatusNotification += new EventHandler(connector_HeadsetStatusNotification);
 
       preferencesForm.clearErrorButton.Click += new EventHandler(clearErrorButton_Click);
+      preferencesForm.portComboBox.SelectedIndexChanged += new EventHandler(portComboBox_SelectedIndexChanged);
+      preferencesForm.portscanCheckBox.CheckedChanged += delegate { connector.ScanPorts = preferencesForm.portscanCheckBox.Checked; };
       trayIcon.BalloonTipClosed += new EventHandler(trayIcon_BalloonTipClosed);
 
       Stream idleIconStream;
@@ -309,6 +311,10 @@ namespace ThinkGear.GUI {
     }
 
     private void connector_HeadsetStatusNotification(object sender, EventArgs e) {
+      if (this.InvokeRequired) {
+        this.Invoke(new EventHandler(this.connector_HeadsetStatusNotification), sender, e);
+        return;
+      }
       StatusEventArgs ev = (StatusEventArgs)e;
       switch (ev.type) {
         case StatusEventArgs.StatusType.BatteryLow:

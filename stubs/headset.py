@@ -5,22 +5,19 @@
 # four numbers change the values, "stop" stops sending (the port stays open), "start" sends again,
 # "bad" sends one packet with a wrong checksum. It ends at the end of its input, or when killed (SIGTERM, Ctrl-C),
 # and then removes its link.
-import os, pty, signal, sys, threading, time, tty
+import os, pty, signal, sys, termios, threading, time, tty
 
 link = sys.argv[1]
 values = [int(v) for v in sys.argv[2:6]] or [0, 60, 40, 100]
 sending = True
 master, slave = pty.openpty()
 tty.setraw(slave)
-os.set_blocking(master, False)
 
 
 def send(checksum_offset=0):
     payload = bytes([0x02, values[0], 0x04, values[1], 0x05, values[2], 0x01, values[3]])
-    try:
-        os.write(master, bytes([0xAA, 0xAA, len(payload)]) + payload + bytes([(~sum(payload) + checksum_offset) & 0xFF]))
-    except BlockingIOError:
-        pass  # nobody reads the port: the packet is lost, as on the air
+    termios.tcflush(slave, termios.TCIFLUSH)  # a packet nobody read is lost, as on the air
+    os.write(master, bytes([0xAA, 0xAA, len(payload)]) + payload + bytes([(~sum(payload) + checksum_offset) & 0xFF]))
 
 
 def commands():

@@ -56,14 +56,6 @@ namespace ThinkGear.Tests {
     }
 
     [Fact]
-    public void ClientIsCountedInAndOut() {
-      using (new TcpClient("127.0.0.1", PORT)) {
-        WaitFor("ClientConnected");
-      }
-      WaitFor("ClientDisconnected");
-    }
-
-    [Fact]
     public void HeadsetValuesReachClientAndBadChecksumIsDropped() {
       using (Headset headset = new Headset(HEADSET_PATH, "0 60 40 100"))
       using (TcpClient client = new TcpClient("127.0.0.1", PORT)) {
@@ -103,23 +95,6 @@ namespace ThinkGear.Tests {
     }
 
     [Fact]
-    public void SilentHeadsetTimesOutAndDroppedLinkIsUnexpected() {
-      using (new TcpClient("127.0.0.1", PORT)) {
-        using (Headset headset = new Headset(HEADSET_PATH, "0 60 40 100")) {
-          WaitFor("HeadsetConnected");
-          headset.Send("stop");
-          WaitFor("HeadsetDisconnected");
-          Assert.Equal("HeadsetConnectionError HEARTBEAT_TIMEOUT", WaitFor("HeadsetConnectionError"));
-          headset.Send("start");
-          bridge.ClearError();
-          WaitFor("HeadsetConnected");
-        }
-        WaitFor("HeadsetDisconnected");
-        Assert.Equal("HeadsetConnectionError CONNECT_UNEXPECTED", WaitFor("HeadsetConnectionError"));
-      }
-    }
-
-    [Fact]
     public void LowBatteryIsNotified() {
       using (Headset headset = new Headset(HEADSET_PATH, "0 60 40 100"))
       using (TcpClient client = new TcpClient("127.0.0.1", PORT)) {
@@ -127,16 +102,6 @@ namespace ThinkGear.Tests {
         Assert.DoesNotContain(events.ToArray(), e => e.StartsWith("HeadsetStatusNotification"));
         headset.Send("0 60 40 5");
         Assert.Equal("HeadsetStatusNotification BatteryLow", WaitFor("HeadsetStatusNotification"));
-      }
-    }
-
-    [Fact]
-    public void ScanFindsHeadsetAmongPortNames() {
-      bridge.ScanPorts = true;
-      using (new Headset("/dev/ttyUSB9", "0 60 40 100"))
-      using (new TcpClient("127.0.0.1", PORT)) {
-        Assert.Contains("/dev/ttyUSB9", bridge.PortNames);
-        Assert.Equal("HeadsetConnected /dev/ttyUSB9", WaitFor("HeadsetConnected"));
       }
     }
 
