@@ -20,15 +20,23 @@ namespace ThinkGear.Tests {
     public LauncherTests() {
       Registry.CurrentUser.CreateSubKey(@"Software\RalvoVia\ThinkGear Connector").DeleteValue("SerialPort", false);
       ManualResetEvent loaded = new ManualResetEvent(false);
+      Exception failure = null;
       uiThread = new Thread(() => {
-        launcher = new Launcher();
-        Field<NotifyIcon>("trayIcon").BalloonTipShown += delegate { balloonsShown++; };
-        launcher.Load += delegate { loaded.Set(); };
-        Application.Run(launcher);
+        try {
+          launcher = new Launcher();
+          Field<NotifyIcon>("trayIcon").BalloonTipShown += delegate { balloonsShown++; };
+          launcher.Load += delegate { loaded.Set(); };
+          Application.Run(launcher);
+        }
+        catch (Exception e) {
+          failure = e;
+          loaded.Set();
+        }
       });
       uiThread.SetApartmentState(ApartmentState.STA);
       uiThread.Start();
       Assert.True(loaded.WaitOne(20000));
+      Assert.Null(failure);
     }
 
     public void Dispose() {
