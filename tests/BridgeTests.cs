@@ -14,7 +14,7 @@ namespace ThinkGear.Tests {
   public class BridgeTests : IDisposable {
     private const int PORT = 13864;
     private const string HEADSET_PATH = "/tmp/thinkgear-test-headset";
-    private const string JSON = "{\"poorSignalLevel\":0,\"eSense\":{\"attention\":60,\"meditation\":40}}";
+    public const string JSON = "{\"poorSignalLevel\":0,\"eSense\":{\"attention\":60,\"meditation\":40}}";
     private Bridge bridge = new Bridge();
     private BlockingCollection<string> events = new BlockingCollection<string>();
 

@@ -115,7 +115,7 @@ namespace ThinkGear.Tests {
     [Fact]
     public void ChosenPortConnectsAndIsRemembered() {
       using (TcpClient client = ChooseHeadsetAndConnect()) {
-        Assert.Equal("{\"poorSignalLevel\":0,\"eSense\":{\"attention\":60,\"meditation\":40}}", BridgeTests.ReadLine(client));
+        Assert.Equal(BridgeTests.JSON, BridgeTests.ReadLine(client));
         Until(() => Preferences.statusLabel.Text == "Connected" && !Preferences.portComboBox.Enabled);
       }
       Assert.Equal(HEADSET_PATH, Registry.CurrentUser.OpenSubKey(@"Software\RalvoVia\ThinkGear Connector").GetValue("SerialPort"));
