@@ -300,6 +300,7 @@ namespace ThinkGear.GUI {
       catch (SocketException) {
         MessageBox.Show(this, Properties.Resources.ErrorUnableConnectText, Properties.Resources.ErrorUnableConnectTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
         this.Close();
+        return;
       }
 
       ChangeTrayIcon();
