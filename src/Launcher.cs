@@ -75,7 +75,7 @@ namespace ThinkGear.GUI {
       preferencesForm.rk.SetValue(ThinkGear.GUI.Launcher.STARTUP_KEY, "\"" + Application.ExecutablePath + "\"");
     }
 
-    private ToolStripMenuItem toolStripMenuItem1;
+    private ToolStripMenuItem checkUpdatesMenuItem;
     private void InitializeComponent() {
       this.components = new System.ComponentModel.Container();
       this.trayIcon = new System.Windows.Forms.NotifyIcon(this.components);
@@ -85,7 +85,7 @@ namespace ThinkGear.GUI {
       this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
       this.supportMenuItem = new System.Windows.Forms.ToolStripMenuItem();
       this.bugReportMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-      this.toolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+      this.checkUpdatesMenuItem = new System.Windows.Forms.ToolStripMenuItem();
       this.toolStripSeparator2 = new System.Windows.Forms.ToolStripSeparator();
       this.preferencesMenuItem = new System.Windows.Forms.ToolStripMenuItem();
       this.toolStripSeparator3 = new System.Windows.Forms.ToolStripSeparator();
@@ -112,7 +112,7 @@ namespace ThinkGear.GUI {
             this.toolStripSeparator1,
             this.supportMenuItem,
             this.bugReportMenuItem,
-            this.toolStripMenuItem1,
+            this.checkUpdatesMenuItem,
             this.toolStripSeparator2,
             this.preferencesMenuItem,
             this.toolStripSeparator3,
@@ -157,12 +157,12 @@ namespace ThinkGear.GUI {
       this.bugReportMenuItem.Text = ThinkGear.GUI.Properties.Resources.MenuReportBug;
       this.bugReportMenuItem.Click += new System.EventHandler(this.bugReportMenuItem_Click);
       // 
-      // toolStripMenuItem1
+      // checkUpdatesMenuItem
       // 
-      this.toolStripMenuItem1.Name = "toolStripMenuItem1";
-      this.toolStripMenuItem1.Size = new System.Drawing.Size(223, 22);
-      this.toolStripMenuItem1.Text = ThinkGear.GUI.Properties.Resources.MenuCheckUpdates;
-      this.toolStripMenuItem1.Click += new System.EventHandler(this.toolStripMenuItem1_Click);
+      this.checkUpdatesMenuItem.Name = "checkUpdatesMenuItem";
+      this.checkUpdatesMenuItem.Size = new System.Drawing.Size(223, 22);
+      this.checkUpdatesMenuItem.Text = ThinkGear.GUI.Properties.Resources.MenuCheckUpdates;
+      this.checkUpdatesMenuItem.Click += new System.EventHandler(this.checkUpdatesMenuItem_Click);
       // 
       // toolStripSeparator2
       // 
@@ -566,7 +566,7 @@ namespace ThinkGear.GUI {
       this.connector.ClearError();
     }
 
-    private void toolStripMenuItem1_Click(object sender, EventArgs e) {
+    private void checkUpdatesMenuItem_Click(object sender, EventArgs e) {
       WinSparkle.win_sparkle_check_update_with_ui();
       return;
     }
