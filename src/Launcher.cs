@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Net.Sockets;
 using ThinkGear.Libraries;
-using System.IO;
 using System.Reflection;
 using System.Diagnostics;
 using Microsoft.Win32;
@@ -247,8 +246,7 @@ namespace ThinkGear.GUI {
     }
     
     private void Launcher_Load(object sender, EventArgs e) {
-      TextWriterTraceListener myWriter = new TextWriterTraceListener(Console.Out);
-      Trace.Listeners.Add(myWriter);
+      Trace.Listeners.Add(new TextWriterTraceListener(Console.Out));
 
       string[] portNames = connector.PortNames;
       preferencesForm.portComboBox.Items.AddRange(portNames);
@@ -276,23 +274,14 @@ namespace ThinkGear.GUI {
       preferencesForm.portscanCheckBox.CheckedChanged += delegate { connector.ScanPorts = preferencesForm.portscanCheckBox.Checked; };
       trayIcon.BalloonTipClosed += new EventHandler(trayIcon_BalloonTipClosed);
 
-      Stream idleIconStream;
-      Stream hourglassIconStream;
-      Stream connectIconStream;
-      Stream errorIconStream;
-
       Assembly iconAssembly = Assembly.GetExecutingAssembly();
-      idleIconStream = iconAssembly.GetManifestResourceStream("ThinkGear.GUI.Icons.status-new-idle.ico");
-      idleIcon = new Icon(idleIconStream);
+      idleIcon = new Icon(iconAssembly.GetManifestResourceStream("ThinkGear.GUI.Icons.status-new-idle.ico"));
 
-      hourglassIconStream = iconAssembly.GetManifestResourceStream("ThinkGear.GUI.Icons.hourglass.ico");
-      noHeadsetIcon = new Icon(hourglassIconStream);
+      noHeadsetIcon = new Icon(iconAssembly.GetManifestResourceStream("ThinkGear.GUI.Icons.hourglass.ico"));
 
-      connectIconStream = iconAssembly.GetManifestResourceStream("ThinkGear.GUI.Icons.status-new-connected.ico");
-      connectedIcon = new Icon(connectIconStream);
+      connectedIcon = new Icon(iconAssembly.GetManifestResourceStream("ThinkGear.GUI.Icons.status-new-connected.ico"));
 
-      errorIconStream = iconAssembly.GetManifestResourceStream("ThinkGear.GUI.Icons.exclamation-red.ico");
-      errorIcon = new Icon(errorIconStream);
+      errorIcon = new Icon(iconAssembly.GetManifestResourceStream("ThinkGear.GUI.Icons.exclamation-red.ico"));
 
       try {
         connector.Start("127.0.0.1", 13854);
@@ -350,7 +339,6 @@ namespace ThinkGear.GUI {
       if (!connector.IsHeadsetConnected) {
         connector.HeadsetPortName = (string)cb.SelectedItem;
       }
-      return;
     }
 
     private void supportMenuItem_Click(object sender, EventArgs e) {
@@ -383,7 +371,6 @@ namespace ThinkGear.GUI {
     }
 
     private void connector_HeadsetDisconnected(object sender, EventArgs e) {
-      string portName = ((HeadsetEventArgs)e).portName;
       this.Invoke(new MethodInvoker(delegate {
         preferencesForm.portComboBox.Enabled = true;
         preferencesForm.portscanCheckBox.Enabled = true;
@@ -396,7 +383,7 @@ namespace ThinkGear.GUI {
     private void connector_HeadsetConnected(object sender, EventArgs e) {
       string portName = ((HeadsetEventArgs)e).portName;
       this.Invoke(new MethodInvoker(delegate {
-        preferencesForm.portComboBox.Text = ((HeadsetEventArgs)e).portName;
+        preferencesForm.portComboBox.Text = portName;
         preferencesForm.portComboBox.Enabled = false;
         preferencesForm.portscanCheckBox.Enabled = false;
         preferencesForm.statusLabel.Text = Properties.Resources.WindowStatusConnected;
@@ -568,7 +555,6 @@ namespace ThinkGear.GUI {
 
     private void checkUpdatesMenuItem_Click(object sender, EventArgs e) {
       WinSparkle.win_sparkle_check_update_with_ui();
-      return;
     }
 
     private void trayContextMenu_Opening(object sender, CancelEventArgs e) {
